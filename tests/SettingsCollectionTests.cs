@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Xunit;
+
+namespace Privevex.Utility.Tests
+{
+  /// <summary>
+  /// The jobs of SettingsCollection, each in a temporary folder of its own.
+  /// </summary>
+  public sealed class SettingsCollectionTests : IDisposable
+  {
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "Privevex.Utility.Tests." + Guid.NewGuid());
+    private readonly string _mutexName = "PRIVEVEX_Tests_" + Guid.NewGuid();
+    private readonly string _path;
+
+    /// <summary>
+    /// A type without the Serializable attribute.
+    /// </summary>
+    private sealed class NotSerializable
+    {
+    }
+
+    public SettingsCollectionTests()
+    {
+      Directory.CreateDirectory(_folder);
+      _path = Path.Combine(_folder, "Settings.xml");
+    }
+
+    public void Dispose()
+    {
+      Directory.Delete(_folder, true);
+    }
+
+    private SettingsCollection Open()
+    {
+      return new SettingsCollection(_path, _mutexName);
+    }
+
+    [Fact]
+    public void ValuesByKey()
+    {
+      var settings = Open();
+      settings["A"] = "1";
+
+      Assert.Equal("1", settings["A"]);
+      Assert.Throws<ArgumentNullException>(() => settings[""]);
+      var error = Assert.Throws<KeyNotFoundException>(() => settings["Missing"]);
+      Assert.Contains("Missing", error.Message);
+    }
+
+    [Fact]
+    public void HiddenValues()
+    {
+      var settings = Open();
+      settings["Secret", true] = "password";
+
+      Assert.Equal("password", settings["Secret"]);
+      Assert.IsType<byte[]>(settings.Single(pair => pair.Key == "Secret").Value);
+      Assert.Throws<ArgumentException>(() => settings["Other", true] = new NotSerializable());
+      settings.Save(false);
+      Assert.Equal("password", Open()["Secret"]);
+    }
+
+    [Fact]
+    public void SaveAndLoadMergesWithOtherWriters()
+    {
+      var first = Open();
+      first["A"] = 1;
+      first["B"] = 2;
+      first.Save(false);
+      Assert.True(first.SaveFileExists());
+
+      var mine = Open();
+      Assert.Equal(2, mine["B"]);
+      var other = Open();
+      other["A"] = 5;
+      other.Save(false);
+      mine.Remove("B");
+      mine["C"] = 3;
+      mine.Save(false);
+
+      var merged = Open();
+      Assert.Equal(5, merged["A"]);
+      Assert.Equal(3, merged["C"]);
+      Assert.False(merged.KeyExists("B"));
+    }
+
+    [Fact]
+    public void LoadRecoversTempFileAndMovesDamagedFilesAside()
+    {
+      var settings = Open();
+      settings["A"] = "1";
+      settings.Save(false);
+      File.Move(_path, _path + ".tmp");
+
+      Assert.Equal("1", Open()["A"]);
+      Assert.True(File.Exists(_path));
+
+      File.WriteAllText(_path, "damaged");
+      Assert.Throws<XmlException>(() => Open());
+      File.WriteAllText(_path, "damaged");
+      Assert.Throws<XmlException>(() => Open());
+      Assert.True(File.Exists(Path.Combine(_folder, "Cleaned", "Settings.xml.1")));
+      Assert.True(File.Exists(Path.Combine(_folder, "Cleaned", "Settings.xml.2")));
+      Assert.False(File.Exists(_path));
+    }
+
+    [Fact]
+    public void RemovedKeysStayOutAfterSave()
+    {
+      var settings = Open();
+      settings[@"Keep\One"] = 1;
+      settings[@"Drop\One"] = 1;
+      settings[@"Drop\Two"] = 1;
+      settings["Other"] = 1;
+      settings["Single"] = 1;
+      settings.Save(false);
+
+      Assert.True(settings.Remove("Single"));
+      Assert.True(settings.RemoveAll("Drop", true));
+      Assert.True(settings.RemoveAll("Keep", false));
+      settings.Save(false);
+
+      Assert.Equal(new[] { @"Keep\One" }, Open().Select(pair => pair.Key));
+    }
+  }
+}
