@@ -195,7 +195,7 @@ namespace Privevex.Utility
                 new_dictionary.ReadXml(reader);
                 // The caller's dictionary is replaced only after the whole file parsed, so a read
                 // error leaves it unchanged.
-                dataItemDictionary = new_dictionary;
+                dataItemDictionary = new Dictionary<string, DataItem>(new_dictionary, StringComparer.OrdinalIgnoreCase);
               }
             }
             // ***********************************************************************
@@ -247,9 +247,9 @@ namespace Privevex.Utility
 
     private string GetTempSaveFile()
     {
-      // Path.Combine returns its second argument when that is rooted. So for an absolute settings
-      // path the result is that path plus ".tmp", next to the real file.
-      return System.IO.Path.Combine(_settingsPath, _settingsFilePath + ".tmp");
+      // The settings file's folder with its file name plus ".tmp", so the temp file lies next to
+      // the real file for an absolute and a relative path alike.
+      return System.IO.Path.Combine(_settingsPath, _settingsFileName + ".tmp");
     }
 
     private bool MoveToTempErrorFile(string path)
@@ -668,8 +668,8 @@ namespace Privevex.Utility
 
       // "A" becomes "A\", so keys below A match and A itself does not. The default "\" already
       // ends with the separator and selects every key.
-      if (!subKey.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
-        subKey += System.IO.Path.DirectorySeparatorChar.ToString();
+      if (!subKey.EndsWith(@"\"))
+        subKey += @"\";
 
       if (_internalDataItemDictionary == null)
         return new Dictionary<string, object>();

@@ -126,5 +126,69 @@ namespace Privevex.Utility.Tests
 
       Assert.Equal(new[] { @"Keep\One" }, Open().Select(pair => pair.Key));
     }
+
+    [Fact]
+    public void EnumerateKeysSelectsAllOrASubKey()
+    {
+      var settings = Open();
+      settings[@"App\Path"] = "p";
+      settings["C"] = "c";
+
+      Assert.Equal(new[] { @"App\Path", "C" }, settings.EnumerateKeys().Keys);
+      Assert.Equal(new[] { @"App\Path" }, settings.EnumerateKeys("App").Keys);
+    }
+
+    [Fact]
+    public void KeysIgnoreCaseAfterReload()
+    {
+      var settings = Open();
+      settings[@"App\Path"] = "p";
+      settings.Save(false);
+
+      Assert.Equal("p", Open()[@"app\path"]);
+    }
+
+    [Fact]
+    public void RelativePathSavesNextToTheFile()
+    {
+      string folder = "Privevex.Utility.Tests." + Guid.NewGuid();
+      try
+      {
+        var settings = new SettingsCollection(Path.Combine(folder, "Settings.xml"), _mutexName);
+        settings["A"] = "1";
+        settings.Save(false);
+
+        Assert.Equal("1", new SettingsCollection(Path.Combine(folder, "Settings.xml"), _mutexName)["A"]);
+      }
+      finally
+      {
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+      }
+    }
+
+    [Fact]
+    public void Queries()
+    {
+      var settings = Open();
+      settings[@"App\Path"] = "p";
+      settings[@"App\Sub\N"] = 5;
+      settings["Color"] = "Red";
+      settings["Nothing"] = null;
+
+      Assert.Equal(new[] { "App" }, settings.UniqueSubKeyList("", true));
+      Assert.Equal(new[] { "App", "Color", "Nothing" }, settings.UniqueSubKeyList("", false));
+      Assert.Equal(new[] { @"App\Sub" }, settings.UniqueSubKeyList("App", true));
+      Assert.Equal(new[] { @"App\Path", @"App\Sub" }, settings.UniqueSubKeyList("App", false));
+
+      Assert.True(settings.KeyExists(@"App\Path"));
+      Assert.False(settings.KeyExists("Missing"));
+
+      Assert.False(settings.KeyValueExists("Color", "red"));
+      Assert.True(settings.KeyValueExists("Color", "red", false));
+      Assert.True(settings.KeyValueExists(@"App\Sub\N", 5));
+      Assert.False(settings.KeyValueExists(@"App\Sub\N", 5L));
+      Assert.True(settings.KeyValueExists<object>("Nothing", null));
+      Assert.False(settings.KeyValueExists<object>("Color", null));
+    }
   }
 }
