@@ -366,7 +366,7 @@ namespace Privevex.Utility
       System.IO.File.SetAccessControl(path, fileSecurity);
     }
 
-    private void SaveData(ref Dictionary<string, DataItem> dataItemDictionary,bool SetSysAdmFilePermissions)
+    private bool SaveData(ref Dictionary<string, DataItem> dataItemDictionary,bool SetSysAdmFilePermissions)
     {
       var serializableDictionary = new SerializableDictionary<string, DataItem>();
 
@@ -382,8 +382,8 @@ namespace Privevex.Utility
           throw new InvalidOperationException("Invalid directory specified.");
       #pragma warning restore IDE0270 // Null check can be simplified
 
-      // Create directories to save file to if they don't exist
-      if (!System.IO.Directory.Exists(directoryPath))
+      // Create directories to save file to if they don't exist; an empty path is the current one
+      if (directoryPath.Length > 0 && !System.IO.Directory.Exists(directoryPath))
         System.IO.Directory.CreateDirectory(directoryPath);
 
       // Write to temporary file
@@ -417,7 +417,7 @@ namespace Privevex.Utility
         if (!bDeleted)
         {
           log.ErrorFormat("SettingsCollection.SaveData: Failed to delete {0}", _settingsFilePath);
-          return;
+          return false;
         }
 
         // A crash between the delete and this move leaves only the temp file, which LoadData moves
@@ -426,13 +426,15 @@ namespace Privevex.Utility
         if (bMoved && SetSysAdmFilePermissions) SetFileAccessSysAdm(_settingsFilePath);
 
         if (!bMoved) log.ErrorFormat("SettingsCollection.SaveData: Failed to move {0} to {1}", sTmpFile, _settingsFilePath);
+        return bMoved;
       }
       catch (Exception exc)
       {
         log.Error("SettingsCollection.SaveData: Exception caught (3):",exc);
-        // Errors from the delete, move or permission change end here, and the temp file is renamed
-        // to a free .errN name.
-        MoveToTempErrorFile(sTmpFile);
+        // Errors from the delete, move or permission change end here, and a temp file that is still
+        // there is renamed to a free .errN name.
+        if (System.IO.File.Exists(sTmpFile)) MoveToTempErrorFile(sTmpFile);
+        return false;
       }
     }
 
@@ -586,9 +588,9 @@ namespace Privevex.Utility
         if (_modifiedDataItemDictionary.Count == 0) return;
         
         // Merge against the file as it is now. A key changed here wins, a key unchanged here takes
-        // the file's value, and a key removed here is dropped. Example: this instance loaded A=1
-        // and B=2, removed B and set C=3, while another writer made the file A=5, B=2. The saved
-        // result is A=5, C=3.
+        // the file's value, a key only in the file is kept, and a key removed here is dropped.
+        // Example: this instance loaded A=1 and B=2, removed B and set C=3, while another writer
+        // made the file A=5, B=2. The saved result is A=5, C=3.
         using (new GlobalLock(_mutexName))
         {
           var existingDataItemDictionary = new Dictionary<string, DataItem>(StringComparer.OrdinalIgnoreCase);
@@ -613,11 +615,9 @@ namespace Privevex.Utility
             }
             else
             {
-              if (_modifiedDataItemDictionary.ContainsKey(item.Key))
-              {
-                if (!_modifiedDataItemDictionary[item.Key].Removed)
-                  newDataItemDictionary[item.Key] = item.Value;
-              }
+              // A key that another writer added after this instance loaded is kept.
+              if (!_modifiedDataItemDictionary.ContainsKey(item.Key) || !_modifiedDataItemDictionary[item.Key].Removed)
+                newDataItemDictionary[item.Key] = item.Value;
             }
           }
 
@@ -637,8 +637,9 @@ namespace Privevex.Utility
             }
           }
   
-          // Save the combined values.
-          SaveData(ref newDataItemDictionary, SetSysAdmFilePermissions);
+          // Save the combined values. A failed save keeps the change list, so the next save writes
+          // these changes again.
+          if (!SaveData(ref newDataItemDictionary, SetSysAdmFilePermissions)) return;
           // The in-memory values are replaced by the merged result, so this instance also sees
           // other writers' values.
           _internalDataItemDictionary.Clear();
@@ -671,9 +672,12 @@ namespace Privevex.Utility
       if (!subKey.EndsWith(@"\"))
         subKey += @"\";
 
-      if (_internalDataItemDictionary == null)
-        return new Dictionary<string, object>();
-      else return _internalDataItemDictionary.Where(kvp => subKey == @"\" || kvp.Key.StartsWith(subKey)).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Data);
+      lock (_objectLock)
+      {
+        if (_internalDataItemDictionary == null)
+          return new Dictionary<string, object>();
+        else return _internalDataItemDictionary.Where(kvp => subKey == @"\" || kvp.Key.StartsWith(subKey)).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Data);
+      }
     }
 
     /// <summary>
@@ -687,7 +691,11 @@ namespace Privevex.Utility
       try
       {
         // A null keyName makes the dictionary throw ArgumentNullException, which is not caught.
-        object val = _internalDataItemDictionary[keyName].Data;
+        object val;
+        lock (_objectLock)
+        {
+          val = _internalDataItemDictionary[keyName].Data;
+        }
         if (keyValue != null && val != null)
         {
           // Case is ignored only when both the stored value and keyValue are strings.
@@ -717,7 +725,10 @@ namespace Privevex.Utility
     {
       try
       {
-        _ = _internalDataItemDictionary[keyName];
+        lock (_objectLock)
+        {
+          _ = _internalDataItemDictionary[keyName];
+        }
         return true;
       }
       catch (KeyNotFoundException)
@@ -768,13 +779,16 @@ namespace Privevex.Utility
     public List<string> UniqueSubKeyList(string startWithKeyName, bool RealSubKeys)
     {
       List<string> retVal = new List<string>();
-      foreach (var item in _internalDataItemDictionary)
+      lock (_objectLock)
       {
-        string Key;
-        // Duplicates are found by ordinal, case-sensitive comparison.
-        if ((Key=KeySplit(item.Key, startWithKeyName, RealSubKeys))!=null && !retVal.Exists(s => s == Key))
+        foreach (var item in _internalDataItemDictionary)
         {
-          retVal.Add(Key);
+          string Key;
+          // Duplicates are found by ordinal, case-sensitive comparison.
+          if ((Key=KeySplit(item.Key, startWithKeyName, RealSubKeys))!=null && !retVal.Exists(s => s == Key))
+          {
+            retVal.Add(Key);
+          }
         }
       }
       return retVal;

@@ -52,9 +52,12 @@ namespace Privevex.Utility {
          _mLocked = new Mutex(_initiallyOwned, _mutexName, out _createdNew, _mutexSecurity);
          if (!_createdNew) {
               gotLock = _mLocked.WaitOne(_timeout, false);
-              if (!gotLock)    throw new GlobalLockTimeoutException(
+              if (!gotLock) {
+                  _mLocked.Close();
+                  throw new GlobalLockTimeoutException(
                                     String.Format(CultureInfo.InvariantCulture,
                                                  "Failed to obtain GlobalLock '{0}' within the specified time limit ({1} mSec.)!", _mutexName, _timeout));
+              }
          }
         }
         #endregion
@@ -91,6 +94,7 @@ namespace Privevex.Utility {
    #endregion
 
     [Serializable]
+    [System.Xml.Serialization.XmlInclude(typeof(string[]))]  // multi-string registry values
     public sealed class DataItem : ISerializable {
         #region Instance Fields
       private object   _data = null;  // orig...
@@ -193,7 +197,7 @@ namespace Privevex.Utility {
     #region class RegionTimer
     public sealed class RegionTimer : IDisposable {
         #region Instance Fields
-      private long   _warningLevel;
+      private long   _warningLevel = long.MaxValue;  // without a warning level the end is logged at debug level
       private string _regionName;
       private Stopwatch stopwatch = new Stopwatch();
         #endregion
@@ -263,11 +267,18 @@ namespace Privevex.Utility {
             var serVal = new System.Xml.Serialization.XmlSerializer(typeof(TValue));
 
           reader.Read();
+          reader.MoveToContent();
+          bool emptySettings = reader.IsEmptyElement;
           reader.ReadStartElement("Settings");
 
           do {
               reader.MoveToContent();
-              if      (reader.NodeType == System.Xml.XmlNodeType.EndElement) return;
+              if      (reader.NodeType == System.Xml.XmlNodeType.EndElement) {
+                  // consume </Settings> and, when this dictionary is a member of another object, the end of its element
+                  if (!emptySettings) reader.ReadEndElement();
+                  if (reader.MoveToContent() == System.Xml.XmlNodeType.EndElement) reader.ReadEndElement();
+                  return;
+              }
               else if (reader.NodeType == System.Xml.XmlNodeType.None)       return;
 
               reader.ReadStartElement("item");

@@ -28,6 +28,7 @@ namespace Privevex.Utility.Tests
         using (RegistryKey app = company.CreateSubKey(@"App\Sub"))
         {
           app.SetValue("Count", 7);
+          app.SetValue("Names", new[] { "a", "b" });
         }
       }
       string path = Path.Combine(_folder, "Settings.xml");
@@ -36,7 +37,9 @@ namespace Privevex.Utility.Tests
 
       Assert.Equal("1.0", exported["Version"]);
       Assert.Equal(7, exported[@"app\sub\Count"]);
-      Assert.Equal(7, new SettingsCollection(path, "PRIVEVEX_Tests_" + Guid.NewGuid())[@"app\sub\Count"]);
+      var reloaded = new SettingsCollection(path, "PRIVEVEX_Tests_" + Guid.NewGuid());
+      Assert.Equal(7, reloaded[@"app\sub\Count"]);
+      Assert.Equal(new[] { "a", "b" }, reloaded[@"app\sub\Names"]);
     }
   }
 }

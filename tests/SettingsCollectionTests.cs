@@ -77,6 +77,7 @@ namespace Privevex.Utility.Tests
       Assert.Equal(2, mine["B"]);
       var other = Open();
       other["A"] = 5;
+      other["D"] = 4;
       other.Save(false);
       mine.Remove("B");
       mine["C"] = 3;
@@ -85,7 +86,24 @@ namespace Privevex.Utility.Tests
       var merged = Open();
       Assert.Equal(5, merged["A"]);
       Assert.Equal(3, merged["C"]);
+      Assert.Equal(4, merged["D"]);
       Assert.False(merged.KeyExists("B"));
+    }
+
+    [Fact]
+    public void FailedSaveKeepsItsChangesForTheNextSave()
+    {
+      var settings = Open();
+      settings["A"] = "1";
+      // A folder where the file belongs makes the move of the temp file fail.
+      Directory.CreateDirectory(_path);
+      settings.Save(false);
+      Assert.False(settings.SaveFileExists());
+
+      Directory.Delete(_path);
+      settings.Save(false);
+      Assert.True(settings.SaveFileExists());
+      Assert.Equal("1", Open()["A"]);
     }
 
     [Fact]
@@ -151,18 +169,22 @@ namespace Privevex.Utility.Tests
     [Fact]
     public void RelativePathSavesNextToTheFile()
     {
-      string folder = "Privevex.Utility.Tests." + Guid.NewGuid();
+      string current = Environment.CurrentDirectory;
+      Environment.CurrentDirectory = _folder;
       try
       {
-        var settings = new SettingsCollection(Path.Combine(folder, "Settings.xml"), _mutexName);
-        settings["A"] = "1";
-        settings.Save(false);
+        foreach (string path in new[] { Path.Combine("Sub", "Settings.xml"), "Settings.xml" })
+        {
+          var settings = new SettingsCollection(path, _mutexName);
+          settings["A"] = "1";
+          settings.Save(false);
 
-        Assert.Equal("1", new SettingsCollection(Path.Combine(folder, "Settings.xml"), _mutexName)["A"]);
+          Assert.Equal("1", new SettingsCollection(path, _mutexName)["A"]);
+        }
       }
       finally
       {
-        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        Environment.CurrentDirectory = current;
       }
     }
 
