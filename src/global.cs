@@ -23,7 +23,7 @@ namespace Privevex.Utility {
       private bool _initiallyOwned = true;
       private int _timeout = -1;
       readonly MutexSecurity    _mutexSecurity = new MutexSecurity();
-      readonly MutexAccessRule _mutexAcccessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+      readonly MutexAccessRule _mutexAccessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
         #endregion
 
         private GlobalLock() { }
@@ -48,7 +48,7 @@ namespace Privevex.Utility {
       private void GetLock() {
          bool gotLock = false;
 
-         _mutexSecurity.AddAccessRule(_mutexAcccessRule);
+         _mutexSecurity.AddAccessRule(_mutexAccessRule);
          _mLocked = new Mutex(_initiallyOwned, _mutexName, out _createdNew, _mutexSecurity);
          if (!_createdNew) {
               gotLock = _mLocked.WaitOne(_timeout, false);
