@@ -237,7 +237,7 @@ namespace Privevex.Utility
           newName = _settingsFileName + "." + Cnt.ToString();
           full_newName = System.IO.Path.Combine(bad_settings_path, newName);
         }
-        bool bLog = MoveFile(_settingsFilePath, full_newName);
+        MoveFile(_settingsFilePath, full_newName);
       }
       catch (Exception ex_err)
       {
@@ -705,7 +705,7 @@ namespace Privevex.Utility
           return val.Equals(keyValue);
         }
         // A null keyValue matches only a stored null.
-        if ((Object)keyValue == null && val == null)
+        if (keyValue == null && val == null)
           return true;
       }
       catch (KeyNotFoundException)
