@@ -455,15 +455,15 @@ namespace Privevex.Utility
       bool result;
       lock (_objectLock)
       {
-        DataItem dax;
+        DataItem removedItem;
         // The removed item is kept to mark the deletion in the change list; a key that was never
         // present is not recorded.
-        result = _internalDataItemDictionary.TryGetValue(keyName, out dax) && _internalDataItemDictionary.Remove(keyName);
+        result = _internalDataItemDictionary.TryGetValue(keyName, out removedItem) && _internalDataItemDictionary.Remove(keyName);
         if (result)
         {
           if (!_modifiedDataItemDictionary.ContainsKey(keyName))
           {
-            _modifiedDataItemDictionary.Add(keyName,dax);
+            _modifiedDataItemDictionary.Add(keyName,removedItem);
           }
           // Removed makes Save drop the key from the file even if another process wrote it after
           // this instance loaded.
