@@ -39,11 +39,11 @@ namespace Privevex.Utility
     [DllImport("kernel32", SetLastError = true)]
     static extern bool FlushFileBuffers(IntPtr handle);
 
-    private static void DefaultPaths(out string SetPath, out string SetFilePath)
+    private static void DefaultPaths(out string settingsPath, out string settingsFilePath)
     {
       // CommonApplicationData is shared by all users of the machine.
-      SetPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), @"PRIVEVEX\NOAH");
-      SetFilePath = System.IO.Path.Combine(SetPath, DefaultFileName);
+      settingsPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), @"PRIVEVEX\NOAH");
+      settingsFilePath = System.IO.Path.Combine(settingsPath, DefaultFileName);
     }
 
     /// <summary>
@@ -564,8 +564,8 @@ namespace Privevex.Utility
     /// </summary>
     public static bool DefaultSaveFileExists()
     {
-      DefaultPaths(out _, out string SetFilePath);
-      return System.IO.File.Exists(SetFilePath);
+      DefaultPaths(out _, out string settingsFilePath);
+      return System.IO.File.Exists(settingsFilePath);
     }
 
     /// <summary>
